@@ -252,7 +252,7 @@ namespace BelneVel.KRCModel.LogBook
 
 		public override LogLevels Level
 		{
-			get { return tkLog.eLogLevel; }
+			get { return (LogLevels) tkLog.eLogLevel; }
 		}
 
 		public override string DBModuleName

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-using PlugInInterfaces;
 using BelneVel.KRCModel.Messages;
-using BelneVel.KRCModel.Model;
 using PrimaryInterOp.Cross3Krc;
 using System.Diagnostics;
 
