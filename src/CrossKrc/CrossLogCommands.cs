@@ -38,7 +38,7 @@ namespace BelneVel.KRCModel.CrossKrc {
 						throw exRet;
 					}
 					finally {
-						if(factory != null)
+						if(factory != null && Marshal.IsComObject(factory))
 							Marshal.ReleaseComObject(factory);
 					}
 				}

@@ -31,7 +31,7 @@ namespace BelneVel.KRCModel.CrossKrc {
 						factory = new Cross3Krc.KrcServiceFactoryClass();
 						_asyncMotion = (Cross3Krc.ICKAsyncMotion)factory.GetService("WBC_KrcLib.AsyncMotion","KrcMotionCommands");
 					} finally {
-						if(factory != null)
+						if(factory != null && Marshal.IsComObject(factory))
 							Marshal.ReleaseComObject(factory);
 					}
 				}
@@ -168,7 +168,7 @@ namespace BelneVel.KRCModel.CrossKrc {
 						throw exRet;
 					}
 					finally {
-						if(factory != null)
+						if(factory != null && Marshal.IsComObject(factory))
 							Marshal.ReleaseComObject(factory);
 					}
 				}

@@ -32,7 +32,7 @@ namespace BelneVel.KRCModel.CrossKrc {
 						factory = new Cross3Krc.KrcServiceFactoryClass();
 						_asyncVar2 = (Cross3Krc.ICKAsyncVar2)factory.GetService("WBC_KrcLib.AsyncVar","KrcVariableCommands");
 					} finally {
-						if(factory != null)
+						if(factory != null && Marshal.IsComObject(factory))
 							Marshal.ReleaseComObject(factory);
 					}
 				}
@@ -128,7 +128,7 @@ namespace BelneVel.KRCModel.CrossKrc {
 
 			public void OnShowMultiVar(int nID, object varVals) {
 				string[] values = (string[]) varVals;
-				SetCompleted( values );
+				SetCompleted( (object)values );
 			}
 
 			public void OnSetInfo(int nID, string bstrVal) {
@@ -183,7 +183,7 @@ namespace BelneVel.KRCModel.CrossKrc {
 						throw exRet;
 					}
 					finally {
-						if(factory != null)
+						if(factory != null && Marshal.IsComObject(factory))
 							Marshal.ReleaseComObject(factory);
 					}
 				}

@@ -51,7 +51,8 @@ namespace BelneVel.KRCModel.Messages
 						currentAdviseFilter = 0;
 					}
 
-					Marshal.ReleaseComObject(adviseMessage);
+					if (Marshal.IsComObject(adviseMessage))
+						Marshal.ReleaseComObject(adviseMessage);
 					adviseMessage = null;
 				}
 			}
@@ -348,7 +349,8 @@ namespace BelneVel.KRCModel.Messages
 															this.GetType().Name);
 
 					// release factory COM object
-					Marshal.ReleaseComObject(factory);
+					if (Marshal.IsComObject(factory))
+						Marshal.ReleaseComObject(factory);
 
 					if (TraceSwitches.General.TraceVerbose)
 					{

@@ -26,7 +26,8 @@ namespace BelneVel.KRCModel.Messages
 			{
 				if (asyncMessage != null)
 				{
-					Marshal.ReleaseComObject(asyncMessage);
+					if (Marshal.IsComObject(asyncMessage))
+						Marshal.ReleaseComObject(asyncMessage);
 					asyncMessage = null;
 				}
 
@@ -239,7 +240,8 @@ namespace BelneVel.KRCModel.Messages
 															this.GetType().Name);
 
 						// release factory COM object
-						Marshal.ReleaseComObject(factory);
+						if (Marshal.IsComObject(factory))
+							Marshal.ReleaseComObject(factory);
 					}
 				}
 				catch (Exception ex)
