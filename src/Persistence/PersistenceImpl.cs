@@ -157,8 +157,7 @@ namespace BelneVel.KRCModel.Persistence
             //file path from the sender element
             string path2only = sender.GetType().Assembly.CodeBase;
             string name = path2only + "." + ReadNameProperty(sender) + "." + DataType.Name + ".cfg";
-            int index = name.IndexOf("///", StringComparison.OrdinalIgnoreCase);
-            name = name.Substring(index + 3);
+            name = new Uri(name).LocalPath;
 
             return name;
         }
