@@ -158,7 +158,7 @@ namespace BelneVel.KRCModel.Tests
 			Send(MessageTypes.Quitt);
 
 			Assert.Equal(MessageEventTypes.Add, stays.Next().EventType);
-			Assert.Equal(0, goes.Events.Count);
+			Assert.Empty(goes.Events);
 		}
 
 		/// <summary>
