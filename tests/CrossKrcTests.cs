@@ -130,9 +130,10 @@ namespace BelneVel.KRCModel.Tests
 			CrossLogCommands.SetLogOption(true);
 			CrossLogCommands.ClearCrossLog();
 			KrcVariableCommands.SetVar("$LOGGED", "1");
+			KrcVariableCommands.EndSetVar(KrcVariableCommands.BeginSetVar("/R1/Prog", "$LOGGED", "2", null, null));
 			KrcMotionCommands.Lin("{X 3}");
 			CrossLogCommands.SaveCrossLog(file);
-			Assert.Equal(new[] { "SetVar $LOGGED 1", "Lin {X 3}" }, File.ReadAllLines(file));
+			Assert.Equal(new[] { "SetVar $LOGGED 1", "SetVar /R1/Prog $LOGGED 2", "Lin {X 3}" }, File.ReadAllLines(file));
 
 			StringWriter shown = new StringWriter();
 			TextWriter console = Console.Out;

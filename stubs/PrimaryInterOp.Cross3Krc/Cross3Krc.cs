@@ -347,9 +347,12 @@ namespace PrimaryInterOp.Cross3Krc
 			}
 		}
 
+		/// <summary>
+		/// The cross log's line for a call; the empty path of the calls without one is left out.
+		/// </summary>
 		private static string Call(string name, params object[] args)
 		{
-			return name + " " + string.Join(" ", args);
+			return name + " " + string.Join(" ", Array.FindAll(args, a => !"".Equals(a)));
 		}
 
 		public TKMessage GetLastError()
@@ -409,10 +412,10 @@ namespace PrimaryInterOp.Cross3Krc
 		}
 
 		public void EditVar(string name, string value) { Sync(Call("EditVar", name, value), () => Store("", name, value)); }
-		public void SetVar(string name, string value) { Sync(Call("SetVar", name, value), () => Store("", name, value)); }
-		public void SetVarDP(string path, string name, string value) { Sync(Call("SetVarDP", path, name, value), () => Store(path, name, value)); }
-		public string ShowVar(string name) { return (string)Sync(Call("ShowVar", name), () => Show("", name)); }
-		public string ShowVarDP(string path, string name) { return (string)Sync(Call("ShowVarDP", path, name), () => Show(path, name)); }
+		public void SetVar(string name, string value) { SetVarDP("", name, value); }
+		public void SetVarDP(string path, string name, string value) { Sync(Call("SetVar", path, name, value), () => Store(path, name, value)); }
+		public string ShowVar(string name) { return ShowVarDP("", name); }
+		public string ShowVarDP(string path, string name) { return (string)Sync(Call("ShowVar", path, name), () => Show(path, name)); }
 		public void SetMultiVar(string[] names, string[] values) { Sync(Call("SetMultiVar", names), () => StoreAll(names, values)); }
 		public object ShowMultiVar(string[] names) { return Sync(Call("ShowMultiVar", names), () => Array.ConvertAll(names, n => Show("", n))); }
 
