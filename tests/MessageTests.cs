@@ -88,11 +88,13 @@ namespace BelneVel.KRCModel.Tests
 			messages.Consumer.Advise(MessageTypes.Quitt, quitts.Handler);
 			Send(MessageTypes.Event);
 			Send(MessageTypes.Info);
-			Send(MessageTypes.Quitt);
+			MessageData quitt = Send(MessageTypes.Quitt);
 
 			Assert.Equal(MessageTypes.Quitt, quitts.Next().Message.Type);
 			Assert.Equal(MessageTypes.Event, events.Next().Message.Type);
 			Assert.Equal(MessageTypes.Info, infos.Next().Message.Type);
+			quitt.Remove();
+			Assert.Equal(MessageEventTypes.Remove, quitts.Next().EventType);
 			Assert.Equal(0, events.Events.Count + infos.Events.Count + quitts.Events.Count);
 		}
 

@@ -738,7 +738,7 @@ namespace BelneVel.KRCModel.Messages
             {
                 this.consumer.AddDialog += messageHandler;
             }
-            if ((typeFilter & MessageData.MessageTypes.State | MessageData.MessageTypes.Quitt | MessageData.MessageTypes.Dialog | MessageData.MessageTypes.Wait) != 0)
+            if ((typeFilter & (MessageData.MessageTypes.State | MessageData.MessageTypes.Quitt | MessageData.MessageTypes.Dialog | MessageData.MessageTypes.Wait)) != 0)
             {
                 this.consumer.SubMessage += messageHandler;
             }
