@@ -24,8 +24,8 @@ namespace BelneVel.KRCModel.Tests
 		[Fact]
 		public void SettingsAreSavedBesideTheSendersAssembly()
 		{
-			Sender gripper = new Sender { Name = "Gripper" };
-			string file = typeof(Sender).Assembly.Location + ".Gripper.GripperSettings.cfg";
+			Sender gripper = new Sender { Name = "Gripper#2" };
+			string file = typeof(Sender).Assembly.Location + ".Gripper#2.GripperSettings.cfg";
 			File.Delete(file);
 			GripperSettings fresh = (GripperSettings)persistence.Deserialize(gripper, typeof(GripperSettings));
 			Assert.Equal(0, fresh.Force);

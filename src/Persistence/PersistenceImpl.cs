@@ -155,9 +155,8 @@ namespace BelneVel.KRCModel.Persistence
             //file name from assembly containing the data type
             string path1only = DataType.Assembly.CodeBase;
             //file path from the sender element
-            string path2only = sender.GetType().Assembly.CodeBase;
+            string path2only = new Uri(sender.GetType().Assembly.CodeBase).LocalPath;
             string name = path2only + "." + ReadNameProperty(sender) + "." + DataType.Name + ".cfg";
-            name = new Uri(name).LocalPath;
 
             return name;
         }
