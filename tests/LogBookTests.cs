@@ -51,10 +51,10 @@ namespace BelneVel.KRCModel.Tests
 				(c, t, source, no, module, key, shortKey, parameters, dbParameters) =>
 					logBook.CreateLog(c, t, source, no, module, key, shortKey, parameters, dbParameters, "", "", DateTime.Now);
 
-			Assert.Throws<ArgumentException>(() => create(LogClasses.Error, LogTypes.Alarm, "", 1, "M", "K", "S", one, db));
-			Assert.Throws<ArgumentException>(() => create(LogClasses.Error, LogTypes.Alarm, "G", 1, "", "K", "S", one, db));
-			Assert.Throws<ArgumentException>(() => create(LogClasses.Error, LogTypes.Alarm, "G", 1, "M", "", "S", one, db));
-			Assert.Throws<ArgumentException>(() => create(LogClasses.Error, LogTypes.Alarm, "G", 1, "M", "K", "", one, db));
+			Assert.Equal("source", Assert.Throws<ArgumentException>(() => create(LogClasses.Error, LogTypes.Alarm, "", 1, "M", "K", "S", one, db)).ParamName);
+			Assert.Equal("dBModuleName", Assert.Throws<ArgumentException>(() => create(LogClasses.Error, LogTypes.Alarm, "G", 1, "", "K", "S", one, db)).ParamName);
+			Assert.Equal("dBKey", Assert.Throws<ArgumentException>(() => create(LogClasses.Error, LogTypes.Alarm, "G", 1, "M", "", "S", one, db)).ParamName);
+			Assert.Equal("dBShortKey", Assert.Throws<ArgumentException>(() => create(LogClasses.Error, LogTypes.Alarm, "G", 1, "M", "K", "", one, db)).ParamName);
 			Assert.Throws<ArgumentOutOfRangeException>(() => create(LogClasses.Error, LogTypes.Alarm, "G", 0, "M", "K", "S", one, db));
 			Assert.Throws<ArgumentOutOfRangeException>(() => create(LogClasses.Unknown, LogTypes.Alarm, "G", 1, "M", "K", "S", one, db));
 			Assert.Throws<ArgumentOutOfRangeException>(() => create(LogClasses.Error, LogTypes.Unknown, "G", 1, "M", "K", "S", one, db));

@@ -162,19 +162,19 @@ namespace BelneVel.KRCModel.LogBook
 			#region Error checks
 			if (source == String.Empty)
 			{
-				throw new ArgumentException("source", "No Source");
+				throw new ArgumentException("No Source", "source");
 			}
 			if (dBModuleName == String.Empty)
 			{
-				throw new ArgumentException("dBModuleName", "No ModuleName");
+				throw new ArgumentException("No ModuleName", "dBModuleName");
 			}
 			if (dBKey == String.Empty)
 			{
-				throw new ArgumentException("dBKey", "No Key");
+				throw new ArgumentException("No Key", "dBKey");
 			}
 			if (dBShortKey == String.Empty)
 			{
-				throw new ArgumentException("dBShortKey", "No Key");
+				throw new ArgumentException("No Key", "dBShortKey");
 			}
 			if (messageNo == 0)
 			{
