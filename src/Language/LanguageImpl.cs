@@ -293,8 +293,8 @@ namespace BelneVel.KRCModel.Language
 
 			// Ergebnisse zurückgeben
 			DataRowCollection rows = dsTree.Tables["Languages"].Rows;
-			ArrayList list = new ArrayList (rows.Count - 1);
-            for (int i = 0; i < rows.Count - 1; i++)
+			ArrayList list = new ArrayList (rows.Count);
+            for (int i = 0; i < rows.Count; i++)
             {
                 if (includeCurrent ||
                     (Thread.CurrentThread.CurrentUICulture.LCID != (int)rows[i][0]))
