@@ -209,8 +209,10 @@ int VB_SetConfigString(const BSTR Text, const BSTR module, const BSTR Key)
 {
 	char *t = from_bstr(Text), *m = from_bstr(module), *k = from_bstr(Key);
 	char *entry = malloc(strlen(t) + strlen(m) + strlen(k) + 3);
-	FILE *f = fopen(data_file(), "a");
-	int ok = f && !strpbrk(t, "\r\n") && !strchr(m, '#') && !strchr(k, '=') && fprintf(f, "conf %s#%s=%s\n", m, k, t) > 0;
+	FILE *f = fopen(data_file(), "a+");
+	int last = f && !fseek(f, -1, SEEK_END) ? fgetc(f) : '\n';   /* a record begins on a line of its own */
+	int ok = f && !fseek(f, 0, SEEK_END) && !strpbrk(t, "\r\n") && !strchr(m, '#') && !strchr(k, '=')
+		&& fprintf(f, "%sconf %s#%s=%s\n", last == '\n' ? "" : "\n", m, k, t) > 0;
 	if (f)
 		ok = !fclose(f) && ok;
 	if (ok) {
