@@ -4,6 +4,7 @@
  * text file that the environment variable KRCEVENTLOG_FILE names.
  */
 using System;
+using System.Globalization;
 using System.IO;
 
 namespace BelneVel.KrcEventLog
@@ -44,7 +45,7 @@ namespace BelneVel.KrcEventLog
 				throw new InvalidOperationException(FileSetting + " names no log file");
 
 			string line = string.Join("\t", new string[] {
-				time.ToString("o"), source, level.ToString(), type.ToString(), category.ToString(),
+				time.ToString("yyyy-MM-dd'T'HH:mm:ss.fffffff", CultureInfo.InvariantCulture), source, level.ToString(), type.ToString(), category.ToString(),
 				messageNo.ToString(), module, key, shortKey,
 				string.Join("|", parameters), string.Join("|", Array.ConvertAll(dbParameters, b => b.ToString())),
 				optional });
