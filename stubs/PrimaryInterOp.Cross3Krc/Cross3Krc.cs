@@ -588,13 +588,21 @@ namespace PrimaryInterOp.Cross3Krc
 		private static object Add(ICKCallbackMessage callback, int nID, int handle, int type, bool dialog, Action<ICKConsumeMessage> deliver)
 		{
 			messages.Add(handle, new Entry { Sender = callback, SenderID = nID, Type = type, Dialog = dialog });
+			Tell(type, deliver);
+			return handle;
+		}
+
+		/// <summary>
+		/// Passes a call to each advised consumer whose filter takes the message's type.
+		/// </summary>
+		private static void Tell(int type, Action<ICKConsumeMessage> call)
+		{
 			foreach (KrcService service in consumers)
 			{
 				ICKConsumeMessage c = service.consumer;
 				if ((service.filter & type) != 0)
-					Post(() => deliver(c));
+					Post(() => call(c));
 			}
-			return handle;
 		}
 
 		/// <summary>
@@ -609,12 +617,7 @@ namespace PrimaryInterOp.Cross3Krc
 			messages.Remove(handle);
 			if (tellSender != null)
 				Post(() => tellSender(entry));
-			foreach (KrcService service in consumers)
-			{
-				ICKConsumeMessage c = service.consumer;
-				if ((service.filter & entry.Type) != 0)
-					Post(() => c.OnSubMessage(handle));
-			}
+			Tell(entry.Type, c => c.OnSubMessage(handle));
 		}
 
 		public int AddMessage(ICKCallbackMessage callback, int nID, ref TKMessage message)
