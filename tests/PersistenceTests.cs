@@ -9,6 +9,7 @@ namespace BelneVel.KRCModel.Tests
 	{
 		public int Force;
 		public string Tool;
+		public object Extra;
 	}
 
 	[Collection("KRC")]
@@ -35,6 +36,9 @@ namespace BelneVel.KRCModel.Tests
 			GripperSettings read = (GripperSettings)persistence.Deserialize(gripper, typeof(GripperSettings));
 			Assert.Equal(50, read.Force);
 			Assert.Equal("Tool1", read.Tool);
+
+			Assert.Throws<InvalidOperationException>(() => persistence.Serialize(gripper, new GripperSettings { Force = 60, Extra = gripper }));
+			Assert.Equal(50, ((GripperSettings)persistence.Deserialize(gripper, typeof(GripperSettings))).Force);
 			File.Delete(file);
 		}
 

@@ -88,16 +88,20 @@ namespace BelneVel.KRCModel.Persistence
         /// <param name="o">object for serialisation</param>
         private void SerializeToFile(string name, object o)
         {
-            using (TextWriter sw = new StreamWriter(name))
+            using (MemoryStream ms = new MemoryStream())
+            using (TextWriter sw = new StreamWriter(ms))
             {
                 try
                 {
                     XmlSerializer xs = new XmlSerializer(o.GetType());
                     xs.Serialize(sw, o);
+                    sw.Flush();
+                    File.WriteAllBytes(name, ms.ToArray());
                 }
                 catch(Exception e)
                 {
                     Trace.Fail(e.ToString());
+                    throw;
                 }
             }
         }
