@@ -103,6 +103,7 @@ namespace BelneVel.KRCModel.Tests
 		{
 			Heard received = new Heard(), confirmed = new Heard();
 			messages.Consumer.Advise(MessageTypes.Quitt, received.Handler);
+			Send(MessageTypes.Info).Confirmed += confirmed.Handler;
 			Send(MessageTypes.Quitt).Confirmed += confirmed.Handler;
 			Send(MessageTypes.Quitt).Confirmed += confirmed.Handler;
 			received.Next();
@@ -112,6 +113,9 @@ namespace BelneVel.KRCModel.Tests
 			Assert.NotSame(confirmed.Next().Message, confirmed.Next().Message);
 			Assert.Equal(MessageEventTypes.Remove, received.Next().EventType);
 			Assert.Equal(MessageEventTypes.Remove, received.Next().EventType);
+			Send(MessageTypes.Quitt);
+			received.Next();
+			Assert.Empty(confirmed.Events);
 		}
 
 		[Fact]
