@@ -94,6 +94,8 @@ namespace BelneVel.KRCModel.Messages
 					{
 						Trace.Fail("KRCMessageSender Add", ex.Message);
 					}				
+
+					throw ex;
 				}
 				catch (Exception ex)
 				{
