@@ -33,16 +33,14 @@ namespace BelneVel.KRCModel {
 		}
 
 		/// <summary>
-		/// The root is cached after the first walk; setting Parent clears only this element's
-		/// cache.
+		/// The root is found by walking up through the parents on each read, as any ancestor may
+		/// get a new parent.
 		/// </summary>
 		public ModelElementImpl Root {
 			get {
-				if(root==null) {
-					root = this;
-					while(root.Parent!=null) {
-						root = root.Parent;
-					}
+				root = this;
+				while(root.Parent!=null) {
+					root = root.Parent;
 				}
 				return root;
 			}

@@ -27,11 +27,14 @@ namespace BelneVel.KRCModel.Tests
 		[Fact]
 		public void ModelServesItsServicesAndDisposesWhatItOwns()
 		{
-			Commands commands = new Commands();
+			Commands commands = new Commands(), part = new Commands();
+			part.Parent = commands;
+			Assert.Same(commands, part.Root);
 			KRCModelImpl model = new KRCModelImpl(commands);
 			IKRCModel m = model;
 
 			Assert.Same(model, commands.Parent);
+			Assert.Same(model, part.Root);
 			Assert.Same(commands, m.Commands);
 			Assert.Same(commands, model.GetService(typeof(ICommands)));
 			Assert.Same(m.LogBook, model.GetService(typeof(LogBook.ILogBook)));
