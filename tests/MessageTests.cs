@@ -119,6 +119,20 @@ namespace BelneVel.KRCModel.Tests
 		}
 
 		[Fact]
+		public void MessagesAreConfirmedWithoutAnAdvise()
+		{
+			Heard confirmed = new Heard();
+			MessageData first = Send(MessageTypes.Quitt), second = Send(MessageTypes.Quitt);
+			first.Confirmed += confirmed.Handler;
+			second.Confirmed += confirmed.Handler;
+			first.Confirm();
+			Assert.Same(first, confirmed.Next().Message);
+
+			((IKRCModel)new KRCModelImpl(null)).Messages.Consumer.ConfirmAll();
+			Assert.Same(second, confirmed.Next().Message);
+		}
+
+		[Fact]
 		public void DialogIsReceivedAndAnswered()
 		{
 			Heard received = new Heard(), answered = new Heard();

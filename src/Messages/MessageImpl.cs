@@ -221,7 +221,7 @@ namespace BelneVel.KRCModel.Messages
         #region PublicMethoden
         public override void Confirm()
         {
-            MessageImpl.Instance.consumerImpl.Confirm(this);
+            ((MessageConsumerImpl)((IMessage)MessageImpl.Instance).Consumer).Confirm(this);
         }
 
         public override void Remove()
@@ -457,7 +457,7 @@ namespace BelneVel.KRCModel.Messages
                 if( this.CanAnswer &&  !this.IsAnswered   )
                 {
                     this.answer = value;
-                    MessageImpl.Instance.consumerImpl.AnswerDialog( this, value );
+                    ((MessageConsumerImpl)((IMessage)MessageImpl.Instance).Consumer).AnswerDialog( this, value );
                 }
             }
         }
@@ -702,7 +702,7 @@ namespace BelneVel.KRCModel.Messages
         {
             if (this.disposed) return;
 
-            this.consumer.ConfirmAll();
+            this.Consumer.ConfirmAll();
         }
 
         void IMessageConsumer.Advise(MessageData.MessageTypes typeFilter, MessageEventHandler messageHandler)
@@ -767,14 +767,29 @@ namespace BelneVel.KRCModel.Messages
         {
             if (this.disposed) return;
 
-            this.consumer.Confirm(message);
+            this.Consumer.Confirm(message);
         }
 
         internal void AnswerDialog(DialogData dialog, int answer)
         {
             if (this.disposed) return;
 
-            this.consumer.AnswerDialog((DialogDataImpl)dialog, answer);
+            this.Consumer.AnswerDialog((DialogDataImpl)dialog, answer);
+        }
+
+        /// <summary>
+        /// The controller's consumer, created on first use, as confirming and answering need no Advise.
+        /// </summary>
+        private KRCMessageConsumer Consumer
+        {
+            get
+            {
+                if (this.consumer == null)
+                {
+                    this.consumer = new KRCMessageConsumer();
+                }
+                return this.consumer;
+            }
         }
         #endregion
     }
