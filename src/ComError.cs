@@ -12,7 +12,7 @@ namespace BelneVel.KRCModel
 
 		static public System.Exception Handling(IKSyncError err, COMException ex)
 		{
-			if( ex.ErrorCode == (int)E_FAIL )
+			if( err != null && ex.ErrorCode == (int)E_FAIL )
 			{
 				Messages.MessageData msgData = new Messages.MessageDataImpl (err.GetLastError ());
 
