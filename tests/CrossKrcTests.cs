@@ -140,12 +140,13 @@ namespace BelneVel.KRCModel.Tests
 			Console.SetOut(shown);
 			try
 			{
-				CrossLogCommands.ShowLog(CrossLogCommands.ShowLogType.Maximized);
+				CrossLogCommands.ShowLog(CrossLogCommands.ShowLogType.Minimized);
 			}
 			finally
 			{
 				Console.SetOut(console);
 			}
+			Assert.StartsWith("Cross log, minimized:", shown.ToString());
 			Assert.Contains("SetVar $LOGGED 1", shown.ToString());
 
 			CrossLogCommands.ClearCrossLog();

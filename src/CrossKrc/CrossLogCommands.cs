@@ -80,10 +80,10 @@ namespace BelneVel.KRCModel.CrossKrc {
 						SyncCrossLog.ShowMaximized();
 						break;
 					case ShowLogType.Minimized:
-						SyncCrossLog.ShowMaximized();
+						SyncCrossLog.ShowMinimized();
 						break;
 					case ShowLogType.Normal:
-						SyncCrossLog.ShowMaximized();
+						SyncCrossLog.ShowNormal();
 						break;
 				}
 			}

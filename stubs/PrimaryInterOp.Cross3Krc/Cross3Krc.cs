@@ -184,6 +184,8 @@ namespace PrimaryInterOp.Cross3Krc
 		void SaveCrossLog(string fileName);
 		void SetLogOption(bool logOn);
 		void ShowMaximized();
+		void ShowMinimized();
+		void ShowNormal();
 	}
 
 	public interface ICKAdviseMessage
@@ -560,8 +562,29 @@ namespace PrimaryInterOp.Cross3Krc
 
 		public void ShowMaximized()
 		{
+			Show("maximized");
+		}
+
+		public void ShowMinimized()
+		{
+			Show("minimized");
+		}
+
+		public void ShowNormal()
+		{
+			Show("normal");
+		}
+
+		/// <summary>
+		/// Stands for the log window: prints the state it is shown in, then the cross log.
+		/// </summary>
+		private static void Show(string state)
+		{
 			lock (controller)
+			{
+				Console.WriteLine("Cross log, " + state + ":");
 				crossLog.ForEach(Console.WriteLine);
+			}
 		}
 
 		#endregion
