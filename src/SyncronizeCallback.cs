@@ -46,7 +46,7 @@ namespace BelneVel.KRCModel
             {
                 if (TraceSwitches.General.TraceWarning)
                 {
-                    string msg = string.Format("SyncronizeCallback.Invoke: No InvokeRequired for Target: {0}", target.ToString());
+                    string msg = string.Format("SyncronizeCallback.Invoke: No InvokeRequired for Target: {0}", target);
                     Trace.WriteLine(msg);
                 }
             }
@@ -78,7 +78,7 @@ namespace BelneVel.KRCModel
                             {
                                 if (TraceSwitches.General.TraceWarning)
                                 {
-                                    string msg = string.Format("SyncronizeCallback.Invoke: Use DynamicInvoke for Target: {0} Method: {1}", del.Target.ToString(), del.Method.ToString());
+                                    string msg = string.Format("SyncronizeCallback.Invoke: Use DynamicInvoke for Target: {0} Method: {1}", del.Target, del.Method.ToString());
                                     Trace.WriteLine(msg);
                                 }
                             }
