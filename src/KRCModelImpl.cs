@@ -124,6 +124,7 @@ namespace BelneVel.KRCModel
                     userMode = value;
                     RegistryKey key = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\LANDALIA Roboter GmbH\LANDALIA BOF\OCX Control's\UserMode");
                     key.SetValue("ActUserMode", actUserMode);
+                    key.Close();
 
                     if (userModeChangedEvent != null)
                         userModeChangedEvent(this, System.EventArgs.Empty);
@@ -270,6 +271,7 @@ namespace BelneVel.KRCModel
 			{
 				RegistryKey key = Registry.LocalMachine.OpenSubKey (@"SOFTWARE\LANDALIA Roboter GmbH\LANDALIA BOF\OCX Control's\UserMode");
                 ((IKRCModel)this).UserMode = (short)(int)key.GetValue ("UserMode", 10);
+                key.Close();
 			}
 			catch(System.NullReferenceException)
 			{
