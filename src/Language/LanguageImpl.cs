@@ -316,7 +316,8 @@ namespace BelneVel.KRCModel.Language
 			RegistryKey key = Registry.LocalMachine.OpenSubKey (@"SOFTWARE\LANDALIA Roboter GmbH\DataBase\LanguageDataBase's");
 			if( key != null )
 			{
-				sDataSource = key.GetValue ("Landalia_Tab").ToString ();
+				sDataSource = key.GetValue ("Landalia_Tab", sDataSource).ToString ();
+				key.Close();
 			}
 
 			return BelneVel.KRCModel.SystemInfo.ExpandMetaPath (sDataSource);
