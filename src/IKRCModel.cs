@@ -23,6 +23,6 @@ namespace BelneVel.KRCModel
 		Messages.IMessage Messages { get; }
 		LogBook.ILogBook LogBook { get; }
 
-		void AddService(System.Type serviceType, object sevice);
+		void AddService(System.Type serviceType, object service);
 	}
 }

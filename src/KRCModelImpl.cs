@@ -255,12 +255,12 @@ namespace BelneVel.KRCModel
 			}
 		}
 
-        void IKRCModel.AddService(System.Type serviceType, object sevice)
+        void IKRCModel.AddService(System.Type serviceType, object service)
         {
             if (disposed)
                 return;
 
-            AddServiceInternal(serviceType, sevice);
+            AddServiceInternal(serviceType, service);
         }
 
 		#endregion

@@ -78,11 +78,11 @@ namespace BelneVel.KRCModel {
 		/// <summary>
 		/// Registering the same type a second time throws ArgumentException from the table.
 		/// </summary>
-		protected void AddServiceInternal(Type serviceType, object sevice) {
+		protected void AddServiceInternal(Type serviceType, object service) {
 			if (services == null)
 				services = new Hashtable();
 
-			services.Add(serviceType,sevice);
+			services.Add(serviceType,service);
 		}
 
 		/// <summary>
