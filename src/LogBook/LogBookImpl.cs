@@ -24,49 +24,49 @@ namespace BelneVel.KRCModel.LogBook
 
 		void ILogBook.Add(LogData log)
 		{
-			LogType    logCase;
+			LogType    logType;
 
-			LogCategory logKind;
+			LogCategory logCategory;
 							switch (log.Type)
 							{
 								case LogData.LogTypes.Alarm:
-									logKind = LogCategory.Alarm;
+									logCategory = LogCategory.Alarm;
 									break;
 								case LogData.LogTypes.Diagnose:
-									logKind = LogCategory.Diagnose;
+									logCategory = LogCategory.Diagnose;
 									break;
 								case LogData.LogTypes.Inform:
-									logKind = LogCategory.Inform;
+									logCategory = LogCategory.Inform;
 									break;
                                 case LogData.LogTypes.Dialog:
-                                logKind = LogCategory.Dialog;
+                                logCategory = LogCategory.Dialog;
                                     break;
                                 case LogData.LogTypes.Order:
-                                    logKind = LogCategory.Order;
+                                    logCategory = LogCategory.Order;
                                     break;
 								default:
-									logKind = LogCategory.Nothing;
+									logCategory = LogCategory.Nothing;
 									break;
 							}
 			switch (log.Class)
 							{
 								case LogData.LogClasses.Error:
-									logCase = LogType.Error;
+									logType = LogType.Error;
 									break;
 								case LogData.LogClasses.Warning:
-									logCase = LogType.Warning;
+									logType = LogType.Warning;
 									break;
 								case LogData.LogClasses.Information:
-									logCase = LogType.Info;
+									logType = LogType.Info;
 									break;
 								default:
-									logCase = LogType.Nothing;
+									logType = LogType.Nothing;
 									break;
 							} 
 			KrcEventLog.Log.WriteFormattedEntry(log.Source, 
 												ELogLevel.USR, 
-												logCase,
-												logKind,
+												logType,
+												logCategory,
 												log.DateTime, 
 												(int)log.MessageNo, 
 												log.DBModuleName, 
