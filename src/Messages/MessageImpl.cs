@@ -24,20 +24,20 @@ namespace BelneVel.KRCModel.Messages
         /// </returns>
         public static TKMessage ToTKMessage(MessageData msg)
         {
-            TKMessage msg1;
-            msg1.bDBCause       = 0;
-            msg1.bstrCause      = msg.Source;
-            msg1.bstrDBMessage  = msg.DBMessage;
-            msg1.bstrDBModule   = msg.DBModuleName;
+            TKMessage tkMsg;
+            tkMsg.bDBCause       = 0;
+            tkMsg.bstrCause      = msg.Source;
+            tkMsg.bstrDBMessage  = msg.DBMessage;
+            tkMsg.bstrDBModule   = msg.DBModuleName;
 
-            msg1.eMessageType   = (EKMessageType)MessageConvert.ItemType( msg.Type );
-            MessageConvert.MessageTime(msg.DateTime, out msg1.nHighTimeStamp, out msg1.nLowTimeStamp, out msg1.nBiasTimeStamp);
-            msg1.nMessage       = msg.MessageNo;
-            msg1.nMessageHandle = msg.Handle;
-            msg1.varDBParams    = msg.AreParamsDB;
-            msg1.varParams      = msg.Parameter;
+            tkMsg.eMessageType   = (EKMessageType)MessageConvert.ItemType( msg.Type );
+            MessageConvert.MessageTime(msg.DateTime, out tkMsg.nHighTimeStamp, out tkMsg.nLowTimeStamp, out tkMsg.nBiasTimeStamp);
+            tkMsg.nMessage       = msg.MessageNo;
+            tkMsg.nMessageHandle = msg.Handle;
+            tkMsg.varDBParams    = msg.AreParamsDB;
+            tkMsg.varParams      = msg.Parameter;
             
-            return msg1;
+            return tkMsg;
         }
 
         /// <summary>
@@ -77,8 +77,8 @@ namespace BelneVel.KRCModel.Messages
             highTime  = (int) (t >> 32);
             lowTime   = (int) (t & 0xffffffff);
 
-            TimeSpan bias1 = TimeZone.CurrentTimeZone.GetUtcOffset(time);
-            bias = -(int) bias1.TotalMinutes;
+            TimeSpan utcOffset = TimeZone.CurrentTimeZone.GetUtcOffset(time);
+            bias = -(int) utcOffset.TotalMinutes;
         }
 
         /// <summary>
