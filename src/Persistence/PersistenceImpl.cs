@@ -156,11 +156,9 @@ namespace BelneVel.KRCModel.Persistence
         /// <returns>code base of the sender's assembly + name of sender + name of the data type + ".cfg"</returns>
         private string GenerateFileName(object sender, Type DataType)
         {
-            //file name from assembly containing the data type
-            string path1only = DataType.Assembly.CodeBase;
             //file path from the sender element
-            string path2only = new Uri(sender.GetType().Assembly.CodeBase).LocalPath;
-            string name = path2only + "." + ReadNameProperty(sender) + "." + DataType.Name + ".cfg";
+            string assemblyPath = new Uri(sender.GetType().Assembly.CodeBase).LocalPath;
+            string name = assemblyPath + "." + ReadNameProperty(sender) + "." + DataType.Name + ".cfg";
 
             return name;
         }
