@@ -109,7 +109,7 @@ namespace BelneVel.KRCModel.Messages
 			try
 			{
 				((PrimaryInterOp.Cross3Krc.IKAsyncError)AdviseMessage).Confirm (this, 
-										((object)message).GetHashCode(), 
+										message.GetHashCode(), 
 										message.Handle);
 			}
 			catch (COMException comEx)
@@ -147,8 +147,8 @@ namespace BelneVel.KRCModel.Messages
 		internal void AnswerDialog(DialogDataImpl dialog, int answer)
 		{
 			((PrimaryInterOp.Cross3Krc.IKAsyncError)AdviseMessage).Answer (this, 
-									((object)dialog).GetHashCode(), 
-									((MessageData)dialog).Handle,
+									dialog.GetHashCode(), 
+									dialog.Handle,
 									(short)answer);
 		}
 		#endregion

@@ -47,7 +47,7 @@ namespace BelneVel.KRCModel.Messages
 				try
 				{
 					message.tkMsg.nMessageHandle = AsyncMessage.AddMessage (this, 
-																			((object)message).GetHashCode(), 
+																			message.GetHashCode(), 
 																			ref message.tkMsg);
 				}
 				catch (Exception ex)
@@ -81,7 +81,7 @@ namespace BelneVel.KRCModel.Messages
 				try
 				{
 					dialog.tkDialog.nMessageHandle = AsyncMessage.AddDialog (this, 
-																			((object)dialog).GetHashCode(), 
+																			dialog.GetHashCode(), 
 																			ref dialog.tkDialog);
 
 					sendMessageTable.Add (dialog.tkDialog.nMessageHandle, dialog);
@@ -200,7 +200,7 @@ namespace BelneVel.KRCModel.Messages
                 {
                     sendMessageTable.Remove(message.Handle);
                     AsyncMessage.SubMessage(this,
-                        ((object)message).GetHashCode(),
+                        message.GetHashCode(),
                         message.Handle);
                 }
                 catch (COMException comEx)
